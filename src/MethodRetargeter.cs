@@ -78,7 +78,7 @@ namespace AssemblyUpdater.Steps
 		/// </summary>
 		static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
 		{
-			var variableDefinition = new VariableDefinition(varName ?? string.Empty, variableType);
+			var variableDefinition = new VariableDefinition(variableType);
 			il.Body.Variables.Add(variableDefinition);
 
 			// store params in variables

@@ -51,7 +51,7 @@ namespace AssemblyUpdater.Steps
 				{
 					var methodParam = methodReference.Parameters[index];
 					var paramType = methodParam.ParameterType;
-					var paramVariable = new VariableDefinition($"p_{ilCall.Offset}_{index}", paramType);
+					var paramVariable = new VariableDefinition(paramType);
 					body.Variables.Add(paramVariable);
 					il.InsertBefore(ilCall, il.Create(OpCodes.Stloc, paramVariable));
 

@@ -127,11 +127,11 @@ namespace AssemblyUpdater.Steps
 			for (var i = 0; i < parameter.Constraints.Count; i++)
 			{
 				var c = parameter.Constraints[i];
-				if (c.MetadataToken != originalTypeReference.MetadataToken)
+				if (c.ConstraintType.MetadataToken != originalTypeReference.MetadataToken)
 				{
 					continue;
 				}
-				parameter.Constraints[i] = updatedTypeReference;
+				parameter.Constraints[i].ConstraintType = updatedTypeReference;
 			}
 			// This returns true for any generic parameter context, even when no constraint
 			// matched.
@@ -338,7 +338,7 @@ namespace AssemblyUpdater.Steps
 
 			foreach (var constraint in genericParameter.Constraints)
 			{
-				VisitTypeReference(constraint, context.GenericParameter(genericParameter));
+				VisitTypeReference(constraint.ConstraintType, context.GenericParameter(genericParameter));
 			}
 
 			visitedGenericParameterHashes.Pop();

@@ -1,0 +1,18 @@
+using System;
+
+namespace APIUpdater.Framework.Log
+{
+	public enum LogLevel
+	{
+		Verbose, Info, Warning, Error
+	}
+
+	/// <summary>Prints what the update steps report.</summary>
+	public class Listener
+	{
+		public void Log(LogLevel level, string format, params object[] args)
+		{
+			Console.WriteLine($"{level}: {string.Format(format, args)}");
+		}
+	}
+}
