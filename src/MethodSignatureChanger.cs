@@ -26,7 +26,7 @@ namespace AssemblyUpdater.Steps
 					&& ilCall.OpCode.Code != Code.Calli
 					&& ilCall.OpCode.Code != Code.Callvirt) return;
 
-			PostProcessors.Add(() =>
+			PostProcessors.Add(() => ApplyUpdateIfNotInVerifyMode(() =>
 			{
 				var oldMethodReference = methodReference.Clone();
 				// Removals are applied from the highest index down, so removing one parameter does
@@ -80,7 +80,7 @@ namespace AssemblyUpdater.Steps
 				}
 
 				ilCall.Operand = oldMethodReference;
-			});
+			}));
 		}
 	}
 }

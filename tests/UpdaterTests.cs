@@ -185,6 +185,7 @@ public static class Client
 	[InlineData(false, "MoveToNamespace [Lib]Old.Space.Widget -> [Lib]New.Space", "Update needed.")]
 	[InlineData(false, "MoveToNamespace [Lib]Old.Space.Gadget -> [Lib]New.Space", "No update needed.")]
 	[InlineData(true, "PropertyGet Game.Body Game.Component::body noforce", "No update needed.")]
+	[InlineData(true, "MethodSignatureChange System.String Game.Physics::Cast(System.Int32,System.String,System.Boolean) remove 1 2", "Update needed.")]
 	public void VerifyTellsWhetherAnUpdateIsNeededAndWritesNothing(bool game, string rules, string expected)
 	{
 		var client = game ? Client(GameLibrary, GameClient, "Game", "Game") : Client(WidgetLibrary, WidgetClient, "Lib", "Lib");
