@@ -133,12 +133,14 @@ namespace APIUpdater.Framework.Configuration
 	/// </summary>
 	public class MemberReferenceSpec
 	{
+		readonly List<string> parameters;
+
 		public MemberReferenceSpec(TypeReferenceSpec declaringType, string memberName, string elementType, IEnumerable<string> parameters = null)
 		{
 			DeclaringType = declaringType.FullName;
 			MemberName = memberName;
 			ElementType = elementType;
-			Parameters = parameters?.ToList() ?? new List<string>();
+			this.parameters = parameters?.ToList() ?? new List<string>();
 		}
 
 		public string DeclaringType { get; }
@@ -146,8 +148,6 @@ namespace APIUpdater.Framework.Configuration
 
 		/// <summary>The return type of a method, the type of a property.</summary>
 		public string ElementType { get; }
-
-		public IList<string> Parameters { get; }
 
 		public static MemberReferenceSpec Parse(string spec)
 		{
@@ -163,7 +163,7 @@ namespace APIUpdater.Framework.Configuration
 
 		public override string ToString()
 		{
-			return $"{ElementType} {DeclaringType}::{MemberName}({string.Join(",", Parameters)})";
+			return $"{ElementType} {DeclaringType}::{MemberName}({string.Join(",", parameters)})";
 		}
 	}
 }

@@ -4,7 +4,7 @@ namespace APIUpdater.Framework.Log
 {
 	public enum LogLevel
 	{
-		Verbose, Info, Warning, Error
+		Verbose
 	}
 
 	/// <summary>Prints what the update steps report.</summary>
