@@ -39,12 +39,12 @@ namespace AssemblyUpdater.Steps
 				var thisPopLoc = PopCallTargetReferenceFromStack(methodReference, inst, il);
 
 				// reload target
-				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, paramVariables[1]));
-				// The reload order puts the second-to-last popped value first, then the old
-				// target, then the last argument, so the old instance becomes the middle argument
-				// of the static call.
+				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, paramVariables[paramVariables.Count - 1]));
+				// The reload order puts the first argument first, as the new target, then the old
+				// target, then the remaining arguments in their order.
 				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, thisPopLoc));
-				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, paramVariables[0]));
+				for (var i = paramVariables.Count - 2; i >= 0; i--)
+					il.InsertBefore(inst, il.Create(OpCodes.Ldloc, paramVariables[i]));
 				inst.Operand = updateContext.Assembly.MainModule.ImportReference(replacement);
 			});
 		}

@@ -60,7 +60,7 @@ namespace AssemblyUpdater.Steps
 			TypeReference updatedTypeReference = UpdatedTypeReferenceFor(typeReference, config);
 
 			// The target assembly is referenced only once, compared by full name.
-			AddReferenceIfRequired(updatedTypeReference.Module.Assembly.Name);
+			AddReferenceIfRequired(updateContext.Assembly.MainModule.AssemblyResolver.Resolve(config.NewAssemblyName).Name);
 
 			if (HandleReferenceInInstruction(typeReference, updatedTypeReference, context))
 				return;
@@ -293,6 +293,8 @@ namespace AssemblyUpdater.Steps
 				}
 				newCustomAttr.Properties.Add(property);
 			}
+			foreach (var field in customAttribute.Fields)
+				newCustomAttr.Fields.Add(field);
 			if (!armed)
 				return;
 
@@ -319,9 +321,9 @@ namespace AssemblyUpdater.Steps
 				return null;
 
 			var updatedTypeReference = UpdatedTypeReferenceFor(typeRef, config);
-			// The new argument is typed as TypedReference and its value is the updated type
+			// The new argument keeps the original argument's type and its value is the updated type
 			// reference.
-			return new CustomAttributeArgument(updateContext.Assembly.MainModule.TypeSystem.TypedReference, updatedTypeReference);
+			return new CustomAttributeArgument(argument.Type, updatedTypeReference);
 		}
 
 		protected override void Visit(GenericParameter genericParameter, Context context)

@@ -21,10 +21,10 @@ namespace Old.Space { public class Widget { public string Hello() => ""v1""; } }
 	const string WidgetClient = @"
 using System.Collections.Generic;
 using Old.Space;
-public class Mark : System.Attribute { public Mark(System.Type type) { Type = type; } public System.Type Type; }
+public class Mark : System.Attribute { public Mark(System.Type type) { Type = type; } public System.Type Type; public System.Type Other { get; set; } public string Note; }
 public class Derived : Widget { }
 public class Box<T> where T : Widget { public T Item; }
-[Mark(typeof(Widget))]
+[Mark(typeof(Widget), Other = typeof(Widget), Note = ""kept"")]
 public static class Client
 {
 	static Widget stored = new Derived();
@@ -39,8 +39,8 @@ public static class Client
 	}
 	public static string Marked()
 	{
-		var type = ((Mark)typeof(Client).GetCustomAttributes(false)[0]).Type;
-		return type.FullName + ""@"" + type.Assembly.GetName().Name;
+		var mark = (Mark)typeof(Client).GetCustomAttributes(false)[0];
+		return mark.Type.FullName + ""@"" + mark.Type.Assembly.GetName().Name + "" "" + mark.Other.FullName + "" "" + mark.Note;
 	}
 }";
 
@@ -53,6 +53,7 @@ namespace Game
 		public string Name = ""actor"";
 #if !V2
 		public string Play(Clip clip, float volume) => ""Actor.Play"";
+		public string Mix(Clip clip, int a, int b) => ""Actor.Mix"";
 		public Body body => null;
 #endif
 	}
@@ -60,6 +61,7 @@ namespace Game
 	{
 #if V2
 		public string Play(Actor actor, float volume) => ""Clip.Play("" + actor.Name + "","" + volume + "")"";
+		public string Mix(Actor actor, int a, int b) => ""Clip.Mix("" + actor.Name + "","" + a + "","" + b + "")"";
 #endif
 	}
 	public class Component
@@ -84,6 +86,7 @@ namespace Game
 public static class Client
 {
 	public static string Retarget() => new Game.Actor().Play(new Game.Clip(), 2f);
+	public static string Mix() => new Game.Actor().Mix(new Game.Clip(), 1, 2);
 	public static string Cast() => Game.Physics.Cast(7, ""a"", true);
 	public static string Body() => new Game.Component().body.GetType().Name;
 	public static object ActorBody() => new Game.Actor().body;
@@ -166,16 +169,17 @@ public static class Client
 	[InlineData("OldLib", "NewLib")]
 	public void AttributeArgumentFollowsMovedType(string oldName, string newName)
 	{
-		Assert.Equal("New.Space.Widget@" + newName, Call(MoveWidget(oldName, newName), "Marked"));
+		Assert.Equal("New.Space.Widget@" + newName + " New.Space.Widget kept", Call(MoveWidget(oldName, newName), "Marked"));
 	}
 
 	[Theory]
 	[InlineData("System.String Game.Actor::Play(Game.Clip,System.Single) -> System.String Game.Clip::Play(Game.Actor,System.Single)", "Retarget", "Clip.Play(actor,2)")]
+	[InlineData("System.String Game.Actor::Mix(Game.Clip,System.Int32,System.Int32) -> System.String Game.Clip::Mix(Game.Actor,System.Int32,System.Int32)", "Mix", "Clip.Mix(actor,1,2)")]
 	[InlineData("System.String Game.Physics::Cast(System.Int32,System.String,System.Boolean) remove 1 2", "Cast", "Cast(7)")]
 	[InlineData("Game.Body Game.Component::body", "Body", "Body")]
 	public void MemberUpdateRunsAgainstNewLibrary(string rule, string method, string expected)
 	{
-		var kind = method switch { "Retarget" => "MethodRetarget", "Cast" => "MethodSignatureChange", _ => "PropertyGet" };
+		var kind = method switch { "Retarget" or "Mix" => "MethodRetarget", "Cast" => "MethodSignatureChange", _ => "PropertyGet" };
 		var updated = Update($"{kind} {rule}", Client(GameLibrary, GameClient, "Game", "Game"));
 		Assert.Equal(expected, Call(updated, method));
 		Assert.Equal(kind == "PropertyGet", output.Contains("Property access to 'Game.Body Game.Component::get_body()'"));
