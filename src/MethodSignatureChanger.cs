@@ -28,7 +28,7 @@ namespace AssemblyUpdater.Steps
 
 			PostProcessors.Add(() => ApplyUpdateIfNotInVerifyMode(() =>
 			{
-				var oldMethodReference = methodReference.Clone();
+				var updatedMethodReference = methodReference.Clone();
 				// Removals are applied from the highest index down, so removing one parameter does
 				// not shift the indices still to be removed; for example, [0, 2] removes 2 and
 				// then 0.
@@ -39,7 +39,7 @@ namespace AssemblyUpdater.Steps
 
 				foreach (var removal in removalsRemaining)
 				{
-					oldMethodReference.Parameters.RemoveAt(removal);
+					updatedMethodReference.Parameters.RemoveAt(removal);
 				}
 
 				var body = ((MethodDefinition)context.Parent.Data).Body;
@@ -70,16 +70,16 @@ namespace AssemblyUpdater.Steps
 
 				// The reference without the removed parameters must resolve, or the call would
 				// point to a method that does not exist.
-				var resolved = oldMethodReference.Resolve();
+				var resolved = updatedMethodReference.Resolve();
 
 				// assumption: if the method reference can't be resolved, then the method
 				// wasn't found by signature.
 				if (resolved == null)
 				{
-					throw new Exception($"Failed to resolve method after removing arguments. Original: {methodReference}, Updated: {oldMethodReference}");
+					throw new Exception($"Failed to resolve method after removing arguments. Original: {methodReference}, Updated: {updatedMethodReference}");
 				}
 
-				ilCall.Operand = oldMethodReference;
+				ilCall.Operand = updatedMethodReference;
 			}));
 		}
 	}
