@@ -239,16 +239,16 @@ namespace AssemblyUpdater.Steps
 			return false;
 		}
 
-		bool HandleReferenceInMethodReference(TypeReference originalReferenceType, TypeReference updatedTypeReference, Context context)
+		bool HandleReferenceInMethodReference(TypeReference originalTypeReference, TypeReference updatedTypeReference, Context context)
 		{
 			var method = context.Data as MethodReference;
 			if (method == null)
 				return false;
 
-			if (method.DeclaringType.MetadataToken == originalReferenceType.MetadataToken)
+			if (method.DeclaringType.MetadataToken == originalTypeReference.MetadataToken)
 				method.DeclaringType = updatedTypeReference;
 
-			HandleReferenceInGenericInstance(originalReferenceType, updatedTypeReference, method);
+			HandleReferenceInGenericInstance(originalTypeReference, updatedTypeReference, method);
 
 			return true;
 		}
